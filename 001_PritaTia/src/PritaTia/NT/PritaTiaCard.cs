@@ -17,6 +17,8 @@ namespace PritaTia.NT
     {
         /// <summary>Neutral / emphasised white (values).</summary>
         Primary = 0,
+        /// <summary>Same value as Primary, under the name BelvaRix uses.</summary>
+        Neutral = Primary,
         /// <summary>Positive / long / in-range green.</summary>
         Up = 1,
         /// <summary>Negative / short / out-of-range red.</summary>
@@ -67,6 +69,37 @@ namespace PritaTia.NT
         public PritaTiaTone FooterTone;
         /// <summary>Whether to draw the status dot at all.</summary>
         public bool FooterDot;
+
+        /// <summary>
+        /// One string of everything the card draws, each text length-prefixed, so that any
+        /// change of drawn content changes it. Used as the bitmap cache key.
+        /// </summary>
+        public string Signature()
+        {
+            System.Text.StringBuilder sb = new System.Text.StringBuilder(256);
+            Sig(sb, Title); Sig(sb, Subtitle); Sig(sb, Chip); Sig(sb, (int)ChipTone);
+            Sig(sb, FooterLeft); Sig(sb, FooterRight); Sig(sb, (int)FooterTone); Sig(sb, FooterDot ? 1 : 0);
+            int n = Rows != null ? Rows.Count : 0;
+            Sig(sb, n);
+            for (int i = 0; i < n; i++)
+            {
+                PritaTiaCardRow r = Rows[i] ?? new PritaTiaCardRow();
+                Sig(sb, r.Label); Sig(sb, r.Value); Sig(sb, r.Suffix); Sig(sb, (int)r.Tone); Sig(sb, r.Divider ? 1 : 0);
+            }
+            return sb.ToString();
+        }
+
+        static void Sig(System.Text.StringBuilder sb, string s)
+        {
+            // Null and empty draw alike, so both sign as an empty text.
+            s = s ?? "";
+            sb.Append(s.Length).Append(':').Append(s).Append('|');
+        }
+
+        static void Sig(System.Text.StringBuilder sb, int v)
+        {
+            sb.Append(v).Append('|');
+        }
     }
 
     /// <summary>
@@ -653,7 +686,7 @@ namespace PritaTia.NT
                     BitmapProperties props = new BitmapProperties(
                         new SharpDX.Direct2D1.PixelFormat(
                             SharpDX.DXGI.Format.B8G8R8A8_UNorm,
-                            AlphaMode.Premultiplied));
+                            SharpDX.Direct2D1.AlphaMode.Premultiplied));
                     // The buffer length is stride times rows, because a GDI+ row can be padded
                     // beyond pw * 4 bytes.
                     return new D2DBitmap(rt, new SharpDX.Size2(pw, ph),
@@ -766,7 +799,7 @@ namespace PritaTia.NT
                     BitmapProperties props = new BitmapProperties(
                         new SharpDX.Direct2D1.PixelFormat(
                             SharpDX.DXGI.Format.B8G8R8A8_UNorm,
-                            AlphaMode.Premultiplied));
+                            SharpDX.Direct2D1.AlphaMode.Premultiplied));
                     return new D2DBitmap(rt, new SharpDX.Size2(pw, ph),
                                         new SharpDX.DataPointer(bd.Scan0,
                                                                 bd.Stride * ph),
