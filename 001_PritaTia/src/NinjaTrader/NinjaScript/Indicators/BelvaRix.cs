@@ -2275,9 +2275,10 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         #region Command execution
 
-        private bool Execute(PritaTiaRequest r, out string msg)
+        private bool Execute(PritaTiaRequest r, out string msg, out string ticket)
         {
             msg = "";
+            ticket = "";
 
             // a duplicate instance never answers a request
             if (!isPrimary)
@@ -2461,7 +2462,6 @@ namespace NinjaTrader.NinjaScript.Indicators
             }
 
             string det = "";
-            string ticket = "";
             bool ok;
             switch (cmd)
             {
@@ -3268,8 +3268,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 
                 handledRequests++;
                 string msg;
+                string ticket = "";
                 bool ok;
-                try { ok = Execute(r, out msg); }
+                try { ok = Execute(r, out msg, out ticket); }
                 catch (Exception ex)
                 {
                     ok = false;
@@ -3279,7 +3280,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
                 // A failed response is swallowed, so one bad reply does not stop the remaining
                 // requests in the batch.
-                try { bridge.Respond(r.Id, ok, msg, ""); }
+                try { bridge.Respond(r.Id, ok, msg, ticket); }
                 catch { }
             }
         }
