@@ -23,7 +23,7 @@ public partial class ActivityWindow : Window
 
     private void Reload()
     {
-        LogBox.Text = string.Join(Environment.NewLine, _lines);
+        LogBox.Text = string.Concat(_lines.Select(l => l + Environment.NewLine));
         LogBox.ScrollToEnd();
     }
 

@@ -350,7 +350,7 @@ namespace JalveTor
                 else
                 {
                     ntStatus = "ready";
-                    ntTip = "NinjaTrader 8 and the BelvaRix indicator are installed. Add PritaTiaPanel to a chart " +
+                    ntTip = "NinjaTrader 8 and the BelvaRix indicator are installed. Add BelvaRix to a chart " +
                             "in NinjaTrader 8 to publish a live session for the calculator.";
                 }
                 rows.Add(new PlatformRow("NinjaTrader8", ntLabel, nt.InstallPath, ntStatus, ntTip,
@@ -1614,7 +1614,8 @@ namespace JalveTor
                     .Where(r => r.Platform is "MT4" or "MT5")
                     .OrderBy(r => r.Hash, StringComparer.OrdinalIgnoreCase)
                     .Select(r => r.StatusLabel).ToList();
-                var current = now.OrderBy(t => t.Hash, StringComparer.OrdinalIgnoreCase)
+                var current = now.Where(t => t.Platform is "MT4" or "MT5")
+                    .OrderBy(t => t.Hash, StringComparer.OrdinalIgnoreCase)
                     .Select(t => EaStatusFor(t).Label).ToList();
                 changed = !shown.SequenceEqual(current);
             }

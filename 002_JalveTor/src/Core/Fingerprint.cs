@@ -24,8 +24,11 @@ public static class Fingerprint
     }
 
     /// <summary>SHA-256 of the UTF-8 machine id as 64 upper-case hex characters.</summary>
-    public static string DeviceHash() =>
-        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(MachineGuid())));
+    public static string DeviceHash() => HashOf(MachineGuid());
+
+    /// <summary>The one-way hash of a machine id, the only form of it that leaves this PC.</summary>
+    public static string HashOf(string machineId) =>
+        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(machineId)));
 
     public static string DeviceName() => Environment.MachineName;
 }

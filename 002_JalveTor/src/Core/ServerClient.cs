@@ -59,10 +59,10 @@ public sealed class ApiClient : IDisposable
 
     public Task<ApiResult> ActivateAsync(string key, string machineId, string deviceName,
         IReadOnlyList<string> terminals, string platform, CancellationToken ct) =>
-        PostAsync("activate", new { key, machine_id = machineId, device_name = deviceName, terminals, platform }, ct);
+        PostAsync("activate", new { key, device = Fingerprint.HashOf(machineId), device_name = deviceName, terminals, platform }, ct);
 
     public Task<ApiResult> DeactivateAsync(string key, string machineId, CancellationToken ct, string requestId) =>
-        PostAsync("deactivate", new { key, machine_id = machineId, request_id = requestId }, ct);
+        PostAsync("deactivate", new { key, device = Fingerprint.HashOf(machineId), request_id = requestId }, ct);
 
     public Task<ApiResult> HeartbeatAsync(string token, CancellationToken ct) =>
         PostAsync("heartbeat", new { token }, ct);
