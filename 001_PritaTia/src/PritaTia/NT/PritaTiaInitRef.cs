@@ -98,12 +98,14 @@ namespace PritaTia.NT
             }
         }
 
-        /// <summary>Short note of the data context, appended to a reference label.</summary>
+        /// <summary>
+        /// Short note of the data context, appended to a reference label. A live feed adds
+        /// nothing, so no reference is labelled live; the other contexts keep their notes.
+        /// </summary>
         public static string ContextSuffix(PritaTiaDataContext context)
         {
             switch (context)
             {
-                case PritaTiaDataContext.Live:         return " - live";
                 case PritaTiaDataContext.Playback:     return " - playback";
                 case PritaTiaDataContext.TickReplay:   return " - tick replay";
                 case PritaTiaDataContext.Historical:   return " - historical";
