@@ -34,8 +34,8 @@ namespace PritaTia.Tests
         }
 
         [Theory]
-        [InlineData(PritaTiaCardAnchor.TopLeft, 14f, 10f)]
-        [InlineData(PritaTiaCardAnchor.TopRight, 708f, 10f)]
+        [InlineData(PritaTiaCardAnchor.TopLeft, 14f, 14f)]
+        [InlineData(PritaTiaCardAnchor.TopRight, 708f, 14f)]
         [InlineData(PritaTiaCardAnchor.BottomRight, 708f, 386f)]
         [InlineData(PritaTiaCardAnchor.BottomLeft, 14f, 386f)]
         public void Place_anchors_the_card_at_its_corner(PritaTiaCardAnchor anchor, float x, float y)

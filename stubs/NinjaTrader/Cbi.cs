@@ -48,6 +48,7 @@ namespace NinjaTrader.Cbi
         public string Name { get; set; }
         public Instrument Instrument { get; set; }
         public OrderState OrderState { get; set; }
+        public int Filled { get; set; }
         public double StopPrice { get; set; }
     }
 

@@ -567,11 +567,11 @@ namespace PritaTia.NT
             {
                 case PritaTiaCardAnchor.TopLeft:
                     x = margin;
-                    y = floorM;
+                    y = margin;
                     break;
                 case PritaTiaCardAnchor.TopRight:
                     x = viewportWpx - cardWpx - margin;
-                    y = floorM;
+                    y = margin;
                     break;
                 case PritaTiaCardAnchor.BottomRight:
                     x = viewportWpx - cardWpx - margin;

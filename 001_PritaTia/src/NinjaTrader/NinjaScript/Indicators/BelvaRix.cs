@@ -112,6 +112,8 @@ namespace NinjaTrader.NinjaScript.Indicators
         // order execution
         private bool      wantBracket;
         private NinjaTrader.Cbi.Order entryOrder;
+        // guards the wish, the entry and the wanted levels between the data and UI threads
+        private readonly object bracketLock = new object();
         /// <summary>
         /// NaN means no level wanted. SubmitBracket skips a NaN leg.
         /// </summary>
@@ -2709,38 +2711,47 @@ namespace NinjaTrader.NinjaScript.Indicators
         // Seats the bracket once the entry has really filled.
         private void MaintainBrackets()
         {
-            if (!wantBracket) return;
-
-            // entry vanished: rejected, cancelled, expired
-            if (entryOrder != null)
+            // OnBarUpdate and the heartbeat call this from two threads; the lock lets only one of
+            // them see the wish and submit the bracket.
+            lock (bracketLock)
             {
-                OrderState s = entryOrder.OrderState;
-                // PartFilled and Filled count as alive. Only a rejected, cancelled or otherwise
-                // finished entry drops the wanted bracket.
-                bool dead = !(IsLiveState(s) || s == OrderState.Filled || s == OrderState.PartFilled);
-                if (dead)
+                if (!wantBracket) return;
+
+                // entry vanished: rejected, cancelled, expired
+                if (entryOrder != null)
+                {
+                    OrderState s = entryOrder.OrderState;
+                    // A part-filled entry keeps the wish until it has filled in full, so the
+                    // bracket covers the whole fill.
+                    if (s == OrderState.PartFilled) return;
+                    // Filled counts as alive. A rejected, cancelled or otherwise finished entry
+                    // drops the wanted bracket, unless it filled in part first; that part is
+                    // then covered.
+                    bool dead = !(IsLiveState(s) || s == OrderState.Filled) && entryOrder.Filled == 0;
+                    if (dead)
+                    {
+                        wantBracket = false;
+                        entryOrder = null;
+                        return;
+                    }
+                }
+
+                Account acc = PickAccount();
+                Position pos = FindPosition(acc);
+                // Until a position exists the wish is kept. The heartbeat and OnBarUpdate retry
+                // every 400 ms or tick until the fill shows up.
+                if (acc == null || pos == null) return; // nothing filled yet: keep the want and retry
+                // A live order already named as the stop means a bracket is seated, so no second
+                // set is submitted.
+                if (FindLiveOrder(acc, OrderNameSl) != null) { wantBracket = false; entryOrder = null; return; }
+
+                // The wish is cleared only after a successful submit, so a failed submit is
+                // retried on the next pass.
+                if (SubmitBracket(acc, pos, wantSl, wantTp))
                 {
                     wantBracket = false;
                     entryOrder = null;
-                    return;
                 }
-            }
-
-            Account acc = PickAccount();
-            Position pos = FindPosition(acc);
-            // Until a position exists the wish is kept. The heartbeat and OnBarUpdate retry every
-            // 400 ms or tick until the fill shows up.
-            if (acc == null || pos == null) return; // nothing filled yet: keep the want and retry
-            // A live order already named as the stop means a bracket is seated, so no second set
-            // is submitted.
-            if (FindLiveOrder(acc, OrderNameSl) != null) { wantBracket = false; entryOrder = null; return; }
-
-            // The wish is cleared only after a successful submit, so a failed submit is retried on
-            // the next pass.
-            if (SubmitBracket(acc, pos, wantSl, wantTp))
-            {
-                wantBracket = false;
-                entryOrder = null;
             }
         }
 
@@ -2818,10 +2829,13 @@ namespace NinjaTrader.NinjaScript.Indicators
 
                 // The levels are stored for MaintainBrackets, which seats them only once the
                 // position appears.
-                entryOrder  = o;
-                wantBracket = true;
-                wantSl      = sl;
-                wantTp      = tp;
+                lock (bracketLock)
+                {
+                    entryOrder  = o;
+                    wantBracket = true;
+                    wantSl      = sl;
+                    wantTp      = tp;
+                }
                 // The count is reported to the bridge as tradestoday. It grows only on market
                 // entries placed here and is never reset while the indicator runs.
                 tradesOpened++;
@@ -2906,10 +2920,13 @@ namespace NinjaTrader.NinjaScript.Indicators
                                           qty, lmt, stp, "", OrderNameEntry, DateTime.MaxValue, null);
                 acc.Submit(new [] { o });
 
-                entryOrder  = o;
-                wantBracket = true;
-                wantSl      = pendSl;
-                wantTp      = pendTp;
+                lock (bracketLock)
+                {
+                    entryOrder  = o;
+                    wantBracket = true;
+                    wantSl      = pendSl;
+                    wantTp      = pendTp;
+                }
 
                 ticket = o.Id.ToString(CultureInfo.InvariantCulture);
                 msg = type.ToString() + " " + (isLong ? "BUY" : "SELL") + " " + qty.ToString()
@@ -3339,6 +3356,19 @@ namespace NinjaTrader.NinjaScript.Indicators
                     p.cardDirty = true;
                     p.cardKey = "";
                     try { p.RefreshChart(); }
+                    catch { }
+                    // A passive instance stopped at DataLoaded before the bridge session, the
+                    // mouse hook and the heartbeat, so the promoted one starts them now.
+                    try
+                    {
+                        if (p.InpBridgeEnabled && p.bridge == null)
+                        {
+                            p.bridge = new PritaTiaBridge(PritaTiaBridge.DefaultRoot(), p.BuildSessionId());
+                            p.bridge.Init();
+                        }
+                        p.HookMouse();
+                        p.StartHeartbeat();
+                    }
                     catch { }
                     return;
                 }
