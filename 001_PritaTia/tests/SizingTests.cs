@@ -40,6 +40,8 @@ namespace PritaTia.Tests
             Assert.Equal(100, risk);
             // 50 pips = 500 ticks x 1.0 + 7 = 507 a lot: 100 / 507 = 0.197 floored to 0.19
             Assert.Equal(0.19, PritaTiaMath.LotsForRisk(Fx(5, 1), 1.10000, 1.09500, risk));
+            // 147.03 / 507 is exactly 0.29 lots, a whole number of steps, and must not floor to 0.28
+            Assert.Equal(0.29, PritaTiaMath.LotsForRisk(Fx(5, 1), 1.10000, 1.09500, 147.03));
             Assert.Equal(0, PritaTiaMath.RiskMoney(0, 1));
             Assert.Equal(0, PritaTiaMath.RiskMoney(10000, -1));
         }

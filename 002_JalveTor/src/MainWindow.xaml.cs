@@ -1504,9 +1504,9 @@ namespace JalveTor
             if (MainScrollViewer is null || e.Handled) return;
 
             var nested = FindNestedScrollViewer(e.OriginalSource as DependencyObject);
-            // The nested search starts at the element under the pointer and walks up. It can reach
-            // MainScrollViewer itself, which then counts as "nested" when it can scroll.
-            if (nested is not null && CanScroll(nested, e.Delta)) return;   // let it scroll normally
+            // The nested search starts at the element under the pointer and walks up. When it reaches
+            // MainScrollViewer itself, no inner viewer exists and the body takes the fixed step below.
+            if (nested is not null && nested != MainScrollViewer && CanScroll(nested, e.Delta)) return;   // let it scroll normally
 
             if (!CanScroll(MainScrollViewer, e.Delta))
             {
@@ -1807,12 +1807,14 @@ namespace JalveTor
                         return;
                     }
                 }
-                // Fallback: show a plain-text summary of the privacy policy in a box.
+                // Fallback: say where the documents ship; the privacy policy also gets a plain-text
+                // summary in the box.
+                bool privacy = fileName == "PRIVACY.pdf";
                 MessageBox.Show(
-                    "The full documents ship with the installer (docs folder).\n\n" +
+                    "The full documents ship with the installer (docs folder)." + (privacy ? "\n\n" +
                     "Summary: PritaTia stores your license locally. The license server only sees a one-way device hash " +
-                    "and activation timestamps. Your broker credentials, account numbers and trading data are never transmitted.",
-                    "PritaTia Privacy", MessageBoxButton.OK, MessageBoxImage.Information);
+                    "and activation timestamps. Your broker credentials, account numbers and trading data are never transmitted." : ""),
+                    privacy ? "PritaTia Privacy" : "PritaTia EULA", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)
             {

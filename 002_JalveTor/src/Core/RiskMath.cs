@@ -74,8 +74,9 @@ namespace JalveTor.Core
 
             double lots = riskMoney / lossPerLot;
             // Flooring never exceeds the risk budget: 100 / 507 = 0.197 lots with step 0.01
-            // becomes 0.19.
-            if (volumeStep > 0) lots = Math.Floor(lots / volumeStep) * volumeStep;
+            // becomes 0.19. The 1e-9 step tolerance keeps an exact multiple whole: 0.29 / 0.01
+            // gives 28.999999999999996, which must floor to 29, not 28.
+            if (volumeStep > 0) lots = Math.Floor(lots / volumeStep + 1e-9) * volumeStep;
             // Nesting Min outside Max lets maxVolume override minVolume; a maxVolume of 0 or less
             // means no cap.
             lots = Math.Min(maxVolume > 0 ? maxVolume : lots, Math.Max(minVolume, lots));
