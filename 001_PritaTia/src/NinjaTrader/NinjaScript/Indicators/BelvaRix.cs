@@ -35,7 +35,7 @@ namespace NinjaTrader.NinjaScript.Indicators
     {
         #region Constants
 
-        // Stop order names, used to find the protective legs again (BE, close all).
+        // Draw tag of the info object that older versions left on the chart.
         private const string TagInfo        = "PritaTiaNT_Info";
         /// <summary>
         /// Order names are matched exactly and case-sensitively to find the stop, target and entry
@@ -111,7 +111,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         // order execution
         private bool      wantBracket;
-        private NinjaTrader.Cbi.Order entryOrder;
+        private Order entryOrder;
         // guards the wish, the entry and the wanted levels between the data and UI threads
         private readonly object bracketLock = new object();
         /// <summary>
@@ -634,15 +634,14 @@ namespace NinjaTrader.NinjaScript.Indicators
         private string BuildSessionId()
         {
             string period = BarsPeriod != null ? BarsPeriod.BarsPeriodType.ToString() + BarsPeriod.Value.ToString(CultureInfo.InvariantCulture) : "chart";
-            return "nt8_" + PritaTiaBridge.Clean(Instrument.FullName) + "_" + PritaTiaBridge.Clean(period) + "_" + BarsIndexSafe();
+            return "nt8_" + PritaTiaBridge.Clean(Instrument.FullName) + "_" + PritaTiaBridge.Clean(period) + "_" + BarsCountSafe();
         }
 
-        private string BarsIndexSafe()
+        private string BarsCountSafe()
         {
             try
             {
-                int idx = BarsArray[0].BarsSeries.Count;
-                return idx.ToString(CultureInfo.InvariantCulture);
+                return BarsArray[0].BarsSeries.Count.ToString(CultureInfo.InvariantCulture);
             }
             catch
             {
@@ -948,7 +947,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 liveAvailable = false;
                 livePriceCandidate = 0.0;
                 liveSourceCandidate = "";
-                liveReasonCandidate = exLive == null ? "" : exLive.Message;
+                liveReasonCandidate = exLive.Message;
             }
 
             if (!TryResolveChartReference(out price, out source, out reason, out isLive))
@@ -1013,19 +1012,19 @@ namespace NinjaTrader.NinjaScript.Indicators
             }
             string quoteInstrumentHere = quoteInstrument;
 
-            PritaTiaQuoteSample c1 = PritaTiaQuoteSample.None;
-            PritaTiaQuoteSample c2 = PritaTiaQuoteSample.None;
-            PritaTiaQuoteSample c3 = PritaTiaQuoteSample.None;
+            PritaTiaQuoteSample lastSample = PritaTiaQuoteSample.None;
+            PritaTiaQuoteSample bidSample = PritaTiaQuoteSample.None;
+            PritaTiaQuoteSample askSample = PritaTiaQuoteSample.None;
             if (!double.IsNaN(mktLast) && mktLastAt != DateTime.MinValue)
-                c1 = PritaTiaQuoteSample.Of(mktLast, mktLastAt.Ticks, quoteInstrumentHere);
+                lastSample = PritaTiaQuoteSample.Of(mktLast, mktLastAt.Ticks, quoteInstrumentHere);
             if (!double.IsNaN(mktBid) && mktBidAt != DateTime.MinValue)
-                c2 = PritaTiaQuoteSample.Of(mktBid, mktBidAt.Ticks, quoteInstrumentHere);
+                bidSample = PritaTiaQuoteSample.Of(mktBid, mktBidAt.Ticks, quoteInstrumentHere);
             if (!double.IsNaN(mktAsk) && mktAskAt != DateTime.MinValue)
-                c3 = PritaTiaQuoteSample.Of(mktAsk, mktAskAt.Ticks, quoteInstrumentHere);
+                askSample = PritaTiaQuoteSample.Of(mktAsk, mktAskAt.Ticks, quoteInstrumentHere);
 
             long window = PritaTiaInitRef.WindowTicks(FreshnessWindowSeconds());
             PritaTiaInitReference resolved = PritaTiaInitRef.Resolve(
-                c1, c2, c3, chart, DateTime.UtcNow.Ticks, window);
+                lastSample, bidSample, askSample, chart, DateTime.UtcNow.Ticks, window);
 
             if (resolved == null || !resolved.Ok)
             {
@@ -1372,7 +1371,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             DrawLevelBadges(chartControl, chartScale);
 
             // Only the active set is checked. Each check prints at most once until it is re-armed.
-            if (pendMode)       WarnIfOffscreen(chartScale, pendEntry, pendSl, pendTp);
+            if (pendMode)       WarnPendingIfOffscreen(chartScale, pendEntry, pendSl, pendTp);
             else if (calcLinesOn) WarnCalcIfOffscreen(chartScale, entryPrice, slPrice, tpPrice);
 
             DrawCard(chartControl);
@@ -1404,7 +1403,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             float userScale = (float)(InpPanelScale > 0 ? InpPanelScale : 1.0);
             // The device scale is clamped to 0.75..3 before the user scale. At 150% DPI and panel
             // scale 2 this gives 1.5 * 2 = 3.0. A reported DPI of 4 still counts as 3.
-            float scale     = (float)Math.Max(0.75, Math.Min(3.0, (double)dpi)) * userScale;
+            float scale     = (float)Math.Max(0.75, Math.Min(3.0, dpi)) * userScale;
 
             // Label bitmaps belong to the render target that built them and are dropped when the
             // target changes.
@@ -1603,14 +1602,14 @@ namespace NinjaTrader.NinjaScript.Indicators
         // frozen brushes for the native horizontal lines
         private void InitLevelBrushes()
         {
-            if (lvlBrush[0] != null) return;
+            if (lvlBrush[LvlSl] != null) return;
 
-            lvlBrush[0]   = MakeBrush(240, 79, 94, 255);   // SL  red
-            lvlBrush[1]   = MakeBrush(51, 212, 130, 255);  // TP  green
-            lvlBrush[2]   = MakeBrush(255, 214, 64, 255);  // ENTRY yellow
-            lvlBrushHi[0] = MakeBrush(255, 158, 168, 255);
-            lvlBrushHi[1] = MakeBrush(143, 255, 191, 255);
-            lvlBrushHi[2] = MakeBrush(255, 242, 158, 255);
+            lvlBrush[LvlSl]      = MakeBrush(240, 79, 94, 255);   // SL  red
+            lvlBrush[LvlTp]      = MakeBrush(51, 212, 130, 255);  // TP  green
+            lvlBrush[LvlEntry]   = MakeBrush(255, 214, 64, 255);  // ENTRY yellow
+            lvlBrushHi[LvlSl]    = MakeBrush(255, 158, 168, 255);
+            lvlBrushHi[LvlTp]    = MakeBrush(143, 255, 191, 255);
+            lvlBrushHi[LvlEntry] = MakeBrush(255, 242, 158, 255);
         }
 
         // a solid media brush, frozen on create
@@ -1683,7 +1682,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         }
 
         // Records a level label; a null/empty text or non-finite price retires it.
-        private void DrawLevelLabel(int slot, string tag, string text, double price, bool hot)
+        private void RecordLevelLabel(int slot, string tag, string text, double price, bool hot)
         {
             if (slot < 0 || slot > 2) return;
             if (string.IsNullOrEmpty(text) || double.IsNaN(price) || double.IsInfinity(price))
@@ -1741,9 +1740,9 @@ namespace NinjaTrader.NinjaScript.Indicators
                 DrawLevelNative(LvlSl,    TagSl,    pendSl,    dragTarget == DragTarget.PendSl,    lineW, DashStyleHelper.DashDot);
                 DrawLevelNative(LvlTp,    TagTp,    pendTp,    dragTarget == DragTarget.PendTp,    lineW, DashStyleHelper.Dash);
 
-                DrawLevelLabel(LvlEntry, TagEntryLbl, EntryLabelText("PEND ENTRY", pendEntry), pendEntry, dragTarget == DragTarget.PendEntry);
-                DrawLevelLabel(LvlSl,    TagSlLbl,    LevelLabelText("PEND SL", pendEntry, pendSl), pendSl,    dragTarget == DragTarget.PendSl);
-                DrawLevelLabel(LvlTp,    TagTpLbl,    LevelLabelText("PEND TP", pendEntry, pendTp), pendTp,    dragTarget == DragTarget.PendTp);
+                RecordLevelLabel(LvlEntry, TagEntryLbl, EntryLabelText("PEND ENTRY", pendEntry), pendEntry, dragTarget == DragTarget.PendEntry);
+                RecordLevelLabel(LvlSl,    TagSlLbl,    LevelLabelText("PEND SL", pendEntry, pendSl), pendSl,    dragTarget == DragTarget.PendSl);
+                RecordLevelLabel(LvlTp,    TagTpLbl,    LevelLabelText("PEND TP", pendEntry, pendTp), pendTp,    dragTarget == DragTarget.PendTp);
             }
             else
             {
@@ -1753,10 +1752,10 @@ namespace NinjaTrader.NinjaScript.Indicators
                 DrawLevelNative(LvlSl,    TagSl,    slPrice,    dragTarget == DragTarget.CalcSl, lineW, DashStyleHelper.DashDot);
                 DrawLevelNative(LvlTp,    TagTp,    tpPrice,    dragTarget == DragTarget.CalcTp, lineW, DashStyleHelper.Dash);
 
-                DrawLevelLabel(LvlSl, TagSlLbl, LevelLabelText("SL", entryPrice, slPrice), slPrice, dragTarget == DragTarget.CalcSl);
-                DrawLevelLabel(LvlTp, TagTpLbl, LevelLabelText("TP", entryPrice, tpPrice), tpPrice, dragTarget == DragTarget.CalcTp);
+                RecordLevelLabel(LvlSl, TagSlLbl, LevelLabelText("SL", entryPrice, slPrice), slPrice, dragTarget == DragTarget.CalcSl);
+                RecordLevelLabel(LvlTp, TagTpLbl, LevelLabelText("TP", entryPrice, tpPrice), tpPrice, dragTarget == DragTarget.CalcTp);
                 // no calc ENTRY label
-                DrawLevelLabel(LvlEntry, TagEntryLbl, null, double.NaN, false);
+                RecordLevelLabel(LvlEntry, TagEntryLbl, null, double.NaN, false);
             }
 
             FlushLevelRepaint();
@@ -1826,7 +1825,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         }
 
         // logs once when none of the pending levels is inside the visible range
-        private void WarnIfOffscreen(ChartScale chartScale, double entry, double sl, double tp)
+        private void WarnPendingIfOffscreen(ChartScale chartScale, double entry, double sl, double tp)
         {
             if (pendingOutLogged) return;
             try
@@ -2093,7 +2092,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (!(dpi > 0.05f) || float.IsNaN(dpi) || float.IsInfinity(dpi)) dpi = 1f;
 
             float userScale = (float)(InpPanelScale > 0 ? InpPanelScale : 1.0);
-            float scale     = (float)Math.Max(0.75, Math.Min(3.0, (double)dpi)) * userScale;
+            float scale     = (float)Math.Max(0.75, Math.Min(3.0, dpi)) * userScale;
 
             try
             {
@@ -2615,23 +2614,23 @@ namespace NinjaTrader.NinjaScript.Indicators
         }
 
         // simulation accounts are named Sim101 / Sim102 / ...
-        private static bool IsSimAccount(NinjaTrader.Cbi.Account a)
+        private static bool IsSimAccount(Account a)
         {
             // A null account also counts as Sim here.
             return a == null || (a.Name != null && a.Name.StartsWith("Sim", StringComparison.OrdinalIgnoreCase));
         }
 
-        private bool HasPositionOnInstrument(NinjaTrader.Cbi.Account a)
+        private bool HasPositionOnInstrument(Account a)
         {
             return FindPosition(a) != null;
         }
 
-        private bool HasWorkingOrderOnInstrument(NinjaTrader.Cbi.Account a)
+        private bool HasWorkingOrderOnInstrument(Account a)
         {
             if (a == null) return false;
             try
             {
-                foreach (NinjaTrader.Cbi.Order ord in a.Orders)
+                foreach (Order ord in a.Orders)
                 {
                     if (ord == null || ord.Instrument == null) continue;
                     // Instruments are matched by exact full name, case-sensitive, unlike the
@@ -3257,11 +3256,11 @@ namespace NinjaTrader.NinjaScript.Indicators
             sb.Append("pendlots=").Append(PritaTiaBridge.D(dpLots, 2)).Append('\n');
             sb.Append("pendrisk=").Append(PritaTiaBridge.D(dpRisk, 2)).Append('\n');
             bool sideLong;
-            bool sideFromTape = TryLiveSide(out sideLong);
+            bool hasLivePosition = TryLiveSide(out sideLong);
             // A live position's side overrides the side guessed from the lines. posside is flat
             // only when no position exists.
-            sb.Append("dir=").Append((sideFromTape ? sideLong : IsLongSetup) ? "long" : "short").Append('\n');
-            sb.Append("posside=").Append(sideFromTape ? (sideLong ? "long" : "short") : "flat").Append('\n');
+            sb.Append("dir=").Append((hasLivePosition ? sideLong : IsLongSetup) ? "long" : "short").Append('\n');
+            sb.Append("posside=").Append(hasLivePosition ? (sideLong ? "long" : "short") : "flat").Append('\n');
             sb.Append("setupok=").Append(SetupStraddles ? "1" : "0").Append('\n');
             sb.Append("licensed=").Append((lic != null && lic.IsValid) ? "1" : "0").Append('\n');
             sb.Append("plan=").Append(lic != null ? lic.Plan : "").Append('\n');
@@ -3482,9 +3481,9 @@ namespace NinjaTrader.NinjaScript.Indicators
                 // hover affordance only: advertise the draggable lines
                 if (System.Windows.Input.Mouse.LeftButton != System.Windows.Input.MouseButtonState.Pressed)
                 {
-                    System.Windows.Point h = e.GetPosition(ChartControl);
-                    DragTarget ht = PickLine(lastScale, h.Y);
-                    ChartControl.Cursor = (ht != DragTarget.None) ? Cursors.SizeNS : Cursors.Arrow;
+                    System.Windows.Point hoverPoint = e.GetPosition(ChartControl);
+                    DragTarget hoverTarget = PickLine(lastScale, hoverPoint.Y);
+                    ChartControl.Cursor = (hoverTarget != DragTarget.None) ? Cursors.SizeNS : Cursors.Arrow;
                 }
                 return;
             }
