@@ -1,11 +1,5 @@
-using System;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Drawing.Text;
-using NinjaTrader.NinjaScript.Indicators;
 using SharpDX.Direct2D1;
-using SharpDX.DXGI;
 using D2DBitmap = SharpDX.Direct2D1.Bitmap;
 
 namespace PritaTia.NT
@@ -442,7 +436,7 @@ namespace PritaTia.NT
             // Example: title 200 and chip 46 give 15 + 200 + 8 + 46 = 269. Adding the right pad
             // gives 284 DIPs, which exceeds the base, so the card expands.
             float headRight = PadX + System.Math.Max(L.TitleW,
-                0.5f /* subtitle x-inset */ + L.SubtitleW);
+                SubtitleX + L.SubtitleW);
             if (chipDrawn > 0f)
             {
                 headRight += HeaderChipGap + chipDrawn;
@@ -561,7 +555,7 @@ namespace PritaTia.NT
             // Corner anchoring uses the 14 DIP margin. Clamping afterwards uses the 10 DIP floor,
             // so a card pushed to a viewport edge can sit closer than its anchored position.
             float margin = MarginDip * devPerDip;
-            float floorM = 10f * devPerDip;
+            float floorM = FloorMarginDip * devPerDip;
             float x, y;
             switch (anchor)
             {
@@ -738,8 +732,8 @@ namespace PritaTia.NT
             }
 
             // The tag is 14 DIPs wider than its text, which is 7 DIPs on each side.
-            float w = textW + MarginDip;
-            float h = textH + 6.4f;            // ink + padding top and bottom
+            float w = textW + 2f * TagPadX;
+            float h = textH + 2f * TagPadY;     // ink + padding top and bottom
             // This also rejects NaN sizes, because the negated comparison is true for them.
             if (!(w > 1f) || !(h > 1f)) { return null; }
             width = w;
@@ -931,7 +925,7 @@ namespace PritaTia.NT
             {
                 // Text skips null or empty strings, so an absent title or subtitle draws nothing.
                 Text(g, m.Title, titleF, hi, PadX, TitleY);
-                Text(g, m.Subtitle, subF, muteB, 15.5f, SubtitleY);
+                Text(g, m.Subtitle, subF, muteB, PadX + SubtitleX, SubtitleY);
             }
 
             // ChipW holds the drawn chip width after Measure, and it is 0 when there is no chip
@@ -1062,11 +1056,11 @@ namespace PritaTia.NT
                                new System.Drawing.SolidBrush(m.FooterDot ? toneC : FgMute))
                     {
                         // The right text box is widened by one DIP on each side.
-                        float rx = L.FooterRightW;
-                        float rRight = w - PadX - rx;
+                        float rightW = L.FooterRightW;
+                        float rightX = w - PadX - rightW;
                         g.DrawString(m.FooterRight, fText, rightB,
-                                     new System.Drawing.RectangleF(rRight - 1f, fy + FooterTextY,
-                                                    rx + 2f, MarginDip), RightFmt);
+                                     new System.Drawing.RectangleF(rightX - 1f, fy + FooterTextY,
+                                                    rightW + 2f, MarginDip), RightFmt);
                         if (m.FooterDot)
                         {
                             using (System.Drawing.SolidBrush dot =
