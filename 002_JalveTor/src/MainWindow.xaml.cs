@@ -4,14 +4,12 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
@@ -428,7 +426,7 @@ namespace JalveTor
                 return;
             }
 
-            // Pressing the button of the platform whose window is open closes it (documented toggle).
+            // Pressing the button of the platform whose window is open closes it again.
             if (ReferenceEquals(row, _activeCalcRow) && _calc is not null && _calc.IsLoaded)
             {
                 _calc.Close();
@@ -528,14 +526,14 @@ namespace JalveTor
                 Bridge.CollectGarbage();
             }
 
-            string sid;
+            string sessionId;
             // Any bridge read error skips this tick; the next poll retries.
-            try { sid = Bridge.PollLaunchRequest(); } catch { return; }
-            if (sid is null) return;
+            try { sessionId = Bridge.PollLaunchRequest(); } catch { return; }
+            if (sessionId is null) return;
 
             // The request is looked up among all sessions, not only live ones. An unknown id is
             // ignored.
-            var session = Bridge.AllSessions().FirstOrDefault(s => s.SessionId == sid);
+            var session = Bridge.AllSessions().FirstOrDefault(s => s.SessionId == sessionId);
             if (session is null) return;
 
             Log("Chart requested the calculator: " + session.Badge);
@@ -920,32 +918,32 @@ namespace JalveTor
         /// <summary>Refresh the Cloud card from the last connection probe + the current licence state.</summary>
         private void UpdateCloudCard()
         {
-            string dot, text, textBrush;
+            string dotKey, text, textKey;
             if (!_online)
             {
-                dot = "Danger";
+                dotKey = "Danger";
                 text = "Offline - activation and heartbeat need internet.";
-                textBrush = "Danger";
+                textKey = "Danger";
             }
             else if (_state == "licensed")
             {
-                dot = "Accent";
+                dotKey = "Accent";
                 text = "Online - licence active";
-                textBrush = "Muted";
+                textKey = "Muted";
             }
             else if (_state == "problem")
             {
-                dot = "Danger";
+                dotKey = "Danger";
                 text = "Online - licence blocked by the server";
-                textBrush = "Danger";
+                textKey = "Danger";
             }
             else
             {
-                dot = "Warning";
+                dotKey = "Warning";
                 text = "Online - not activated yet";
-                textBrush = "Warning";
+                textKey = "Warning";
             }
-            var dotBrush = (SolidColorBrush)FindResource(dot);
+            var dotBrush = (SolidColorBrush)FindResource(dotKey);
             CloudDot.Fill = dotBrush;
             CloudDot.Effect = new DropShadowEffect
             {
@@ -955,7 +953,7 @@ namespace JalveTor
                 Opacity = 0.8
             };
             ServerText.Text = text;
-            ServerText.Foreground = (Brush)FindResource(textBrush);
+            ServerText.Foreground = (Brush)FindResource(textKey);
         }
 
         private void UpdateStatusFromDisk()
@@ -1533,9 +1531,9 @@ namespace JalveTor
         }
 
         private static DependencyObject VisualOrLogicalParent(DependencyObject node)
-            => node is System.Windows.Media.Visual || node is System.Windows.Media.Media3D.Visual3D
-                ? System.Windows.Media.VisualTreeHelper.GetParent(node)
-                : System.Windows.LogicalTreeHelper.GetParent(node);
+            => node is Visual || node is System.Windows.Media.Media3D.Visual3D
+                ? VisualTreeHelper.GetParent(node)
+                : LogicalTreeHelper.GetParent(node);
 
         private void RememberTransfers(int? left)
         {
@@ -1561,8 +1559,8 @@ namespace JalveTor
             Color c = kind switch
             {
                 "error" => Color.FromRgb(0xFF, 0x7A, 0x88),
-                "warn" => Color.FromRgb(0xFF, 0xC9, 0x4D),
-                _ => Color.FromRgb(0x31, 0xE9, 0x81),
+                "warn" => DotWarn.Color,
+                _ => DotOk.Color,
             };
             ToastText.Text = message;
             ToastDot.Fill = new SolidColorBrush(c);
@@ -1591,17 +1589,17 @@ namespace JalveTor
             // licence action is running - the 30s timer firing mid-query must not swap rows.
             if (!IsActive || _calc is not null || _busy) return;
 
-            List<TerminalInfo> now;
-            try { now = TerminalScanner.Scan().ToList(); }
+            List<TerminalInfo> scanned;
+            try { scanned = TerminalScanner.Scan().ToList(); }
             catch { return; }
 
-            bool changed = now.Count != _terminals.Count;
+            bool changed = scanned.Count != _terminals.Count;
             if (!changed)
             {
                 // Hashes are compared in order, so a reorder with the same set counts as a change.
-                for (int i = 0; i < now.Count; i++)
+                for (int i = 0; i < scanned.Count; i++)
                 {
-                    if (!now[i].Hash.Equals(_terminals[i].Hash, StringComparison.OrdinalIgnoreCase)) { changed = true; break; }
+                    if (!scanned[i].Hash.Equals(_terminals[i].Hash, StringComparison.OrdinalIgnoreCase)) { changed = true; break; }
                 }
             }
             // An EA can disappear/appear without the install path changing (a partial deployment) - a
@@ -1614,7 +1612,7 @@ namespace JalveTor
                     .Where(r => r.Platform is "MT4" or "MT5")
                     .OrderBy(r => r.Hash, StringComparer.OrdinalIgnoreCase)
                     .Select(r => r.StatusLabel).ToList();
-                var current = now.Where(t => t.Platform is "MT4" or "MT5")
+                var current = scanned.Where(t => t.Platform is "MT4" or "MT5")
                     .OrderBy(t => t.Hash, StringComparer.OrdinalIgnoreCase)
                     .Select(t => EaStatusFor(t).Label).ToList();
                 changed = !shown.SequenceEqual(current);
@@ -1702,7 +1700,7 @@ namespace JalveTor
                         report.AppendLine("  " + r.Platform.PadRight(14) + " " + r.Hash + "  " + r.StatusLabel + "  " + r.Folder);
                 report.AppendLine();
                 report.AppendLine("Live chart sessions:");
-                var live = Bridge.LiveSessions().ToList();
+                var live = Bridge.LiveSessions();
                 if (live.Count == 0)
                     report.AppendLine("  (none - no EA published a session yet)");
                 else
@@ -1822,13 +1820,13 @@ namespace JalveTor
             }
         }
 
-        private void Busy(bool state)
+        private void Busy(bool busy)
         {
-            _busy = state;
-            ActivateButton.IsEnabled = !state && !string.IsNullOrWhiteSpace(KeyBox.Text);
-            DeactivateButton.IsEnabled = !state;
-            RefreshButton.IsEnabled = !state;
-            Cursor = state ? Cursors.Wait : Cursors.Arrow;
+            _busy = busy;
+            ActivateButton.IsEnabled = !busy && !string.IsNullOrWhiteSpace(KeyBox.Text);
+            DeactivateButton.IsEnabled = !busy;
+            RefreshButton.IsEnabled = !busy;
+            Cursor = busy ? Cursors.Wait : Cursors.Arrow;
         }
 
         private void Log(string line, bool isError = false)
