@@ -48,7 +48,7 @@ public partial class AboutWindow : Window
         }
     }
 
-    private void Docs_Click(object sender, RoutedEventArgs e) => OpenDoc("PRIVACY.pdf");
+    private void Privacy_Click(object sender, RoutedEventArgs e) => OpenDoc("PRIVACY.pdf");
     private void Eula_Click(object sender, RoutedEventArgs e) => OpenDoc("EULA.pdf");
 
     /// <summary>

@@ -29,7 +29,7 @@ namespace JalveTor
         private static readonly double[] ZoomSteps = { 0.75, 0.85, 1.0, 1.15, 1.3 };
 
         private readonly DispatcherTimer _poll = new() { Interval = TimeSpan.FromMilliseconds(500) };
-        private string _prefer, _preferHash = "";
+        private string _preferPlatform, _preferHash = "";
         private BridgeSession? _session;
         private List<BridgeSession> _live = new();
         private bool _busy;
@@ -47,7 +47,7 @@ namespace JalveTor
         public CalculatorWindow(BridgeSession? session, string preferPlatform, string? preferHash = null)
         {
             InitializeComponent();
-            _prefer = preferPlatform ?? string.Empty;
+            _preferPlatform = preferPlatform ?? string.Empty;
             // A given session's terminal wins over the passed hash, so the window binds to the
             // chart it was opened for.
             _preferHash = session?.TerminalHash ?? preferHash ?? string.Empty;
@@ -64,7 +64,7 @@ namespace JalveTor
         /// <summary>Re-point at a fresh session (offered again by the tray icon).</summary>
         public void Link(BridgeSession? session, string preferPlatform, string? preferHash = null)
         {
-            _prefer = preferPlatform ?? string.Empty;
+            _preferPlatform = preferPlatform ?? string.Empty;
             // A null hash keeps the current binding rather than clearing it.
             if (preferHash != null) _preferHash = preferHash;
             if (session == null) { _session = null; ShowOffline(WaitText()); return; }
@@ -75,7 +75,7 @@ namespace JalveTor
         }
 
         private bool Mismatch(BridgeSession s) =>
-            _prefer.Length > 0 && !s.Platform.Equals(_prefer, StringComparison.OrdinalIgnoreCase);
+            _preferPlatform.Length > 0 && !s.Platform.Equals(_preferPlatform, StringComparison.OrdinalIgnoreCase);
 
         /// <summary>Exactly 32 hex characters — tolerates an empty or malformed hash from a shell.</summary>
         private static bool LooksLikeTerminalHash(string? h)
@@ -101,7 +101,7 @@ namespace JalveTor
         private string ShortHash(string hash) => hash.Length <= 8 ? hash : hash[..8];
 
         private string WaitText() =>
-            $"Waiting for a live {(_prefer.Length > 0 ? _prefer : "MT4 / MT5 / cTrader")} chart" +
+            $"Waiting for a live {(_preferPlatform.Length > 0 ? _preferPlatform : "MT4 / MT5 / cTrader")} chart" +
             $"{(BoundToTerminal ? $" (terminal {ShortHash(_preferHash)})" : "")} " +
             "- attach PritaTia to a chart in that terminal to link this window. " +
             "(No commands are sent to any other terminal or platform.)";
@@ -115,8 +115,8 @@ namespace JalveTor
         private BridgeSession? PickForBinding()
         {
             var q = _live.AsEnumerable();
-            if (_prefer.Length > 0)
-                q = q.Where(s => s.Platform.Equals(_prefer, StringComparison.OrdinalIgnoreCase));
+            if (_preferPlatform.Length > 0)
+                q = q.Where(s => s.Platform.Equals(_preferPlatform, StringComparison.OrdinalIgnoreCase));
             if (BoundToTerminal)
             {
                 var byHash = q.FirstOrDefault(s => s.TerminalHash.Equals(_preferHash, StringComparison.OrdinalIgnoreCase));
@@ -161,24 +161,24 @@ namespace JalveTor
 
         private void ApplyZoom()
         {
-            var f = ZoomSteps[_zoom];
+            var scale = ZoomSteps[_zoom];
             if (RootCard != null) RootCard.LayoutTransform = null;
 
             // Schaal het venster zelf mee, begrensd door het werkgebied (de taakbalk blijft vrij).
             try
             {
-                var wa = SystemParameters.WorkArea;
+                var workArea = SystemParameters.WorkArea;
                 // The window size is scaled but capped at the work area minus 60 px, and never
                 // made smaller than MinWidth/MinHeight. Example: zoom 1.3 asks for 559 x 639.6.
-                double w = Math.Min(BaseWidth * f, Math.Max(MinWidth, wa.Width - 60));
-                double h = Math.Min(BaseHeight * f, Math.Max(MinHeight, wa.Height - 60));
+                double w = Math.Min(BaseWidth * scale, Math.Max(MinWidth, workArea.Width - 60));
+                double h = Math.Min(BaseHeight * scale, Math.Max(MinHeight, workArea.Height - 60));
                 Width = w;
                 Height = h;
                 // Buiten beeld geraakt? Dan opnieuw centreren in het werkgebied.
-                if (Left < wa.Left || Left > wa.Right - 120 || Top < wa.Top || Top > wa.Bottom - 120)
+                if (Left < workArea.Left || Left > workArea.Right - 120 || Top < workArea.Top || Top > workArea.Bottom - 120)
                 {
-                    Left = wa.Left + Math.Max(0, (wa.Width - w) / 2);
-                    Top = wa.Top + Math.Max(0, (wa.Height - h) / 2);
+                    Left = workArea.Left + Math.Max(0, (workArea.Width - w) / 2);
+                    Top = workArea.Top + Math.Max(0, (workArea.Height - h) / 2);
                 }
             }
             catch { /* nog niet getoond - dan geldt de standaardgrootte uit XAML */ }
@@ -326,10 +326,10 @@ namespace JalveTor
                 TpText.Text = LockedDash;
             }
 
-            int vd = VolumeDigits(s.VolumeStep);
+            int volumeDigits = VolumeDigits(s.VolumeStep);
             // With no lots yet, a zero is shown with at least two decimals, e.g. step 1 gives
             // "0.00".
-            LotsText.Text = !manageKeyData ? LockedDash : s.Lots > 0 ? s.Lots.ToString($"F{vd}", CultureInfo.InvariantCulture) : "0." + new string('0', Math.Max(vd, 2));
+            LotsText.Text = !manageKeyData ? LockedDash : s.Lots > 0 ? s.Lots.ToString($"F{volumeDigits}", CultureInfo.InvariantCulture) : "0." + new string('0', Math.Max(volumeDigits, 2));
             RiskMoneyText.Text = !manageKeyData ? LockedLabel : s.MoneyRisk > 0 ? $"${Num(s.MoneyRisk)}" : "-";
             RiskPctText.Text = !manageKeyData ? LockedLabel : s.RiskPercent > 0 ? $"{s.RiskPercent.ToString("0.##", CultureInfo.InvariantCulture)}% of balance" : "-";
             double dr = manageKeyData && s.Entry > 0 && s.Sl > 0 ? Math.Abs(s.Entry - s.Sl) : 0;
@@ -364,14 +364,14 @@ namespace JalveTor
             if (manageKeyData) SetChip(ChipPlan, ChipPlanText, s.Plan.Length > 0 ? s.Plan.ToUpperInvariant() : "LICENSED", Res("Accent"));
             else               SetChip(ChipPlan, ChipPlanText, "NO LICENCE", Res("Danger"));
 
-            RenderPending(s, digits, vd, manageKeyData);
+            RenderPending(s, digits, volumeDigits, manageKeyData);
 
             if (!manageKeyData) SetStatus(LicenceRequiredMsg, error: true);
             else if (s.Age >= 0 && DateTime.UtcNow >= _statusUntil)
                 SetStatus($"Live from {s.Badge}  ·  updated {s.Age}s ago");
         }
 
-        private void RenderPending(BridgeSession s, int d, int vd, bool licOk)
+        private void RenderPending(BridgeSession s, int digits, int volumeDigits, bool licOk)
         {
             if (!licOk)
             {
@@ -385,14 +385,14 @@ namespace JalveTor
             PendingCard.Opacity = 1.0;
             // The pending side is shown only when all three levels are set; otherwise it just
             // reads "ACTIVE".
-            bool has = s.PendEntry > 0 && s.PendSl > 0 && s.PendTp > 0;
-            bool buy = has && s.PendTp > s.PendSl;
-            PendStateText.Text = has ? (buy ? "BUY · ACTIVE" : "SELL · ACTIVE") : "ACTIVE";
-            PendStateText.Foreground = has ? (buy ? Res("Accent") : Res("Danger")) : Res("Warning");
-            PendEntryText.Text = s.PendEntry > 0 ? Fmt(s.PendEntry, d) : "-";
-            PendSlText.Text = s.PendSl > 0 ? Fmt(s.PendSl, d) : "-";
-            PendTpText.Text = s.PendTp > 0 ? Fmt(s.PendTp, d) : "-";
-            PendLotsText.Text = s.PendLots > 0 ? s.PendLots.ToString($"F{vd}", CultureInfo.InvariantCulture) : "-";
+            bool hasLevels = s.PendEntry > 0 && s.PendSl > 0 && s.PendTp > 0;
+            bool buy = hasLevels && s.PendTp > s.PendSl;
+            PendStateText.Text = hasLevels ? (buy ? "BUY · ACTIVE" : "SELL · ACTIVE") : "ACTIVE";
+            PendStateText.Foreground = hasLevels ? (buy ? Res("Accent") : Res("Danger")) : Res("Warning");
+            PendEntryText.Text = s.PendEntry > 0 ? Fmt(s.PendEntry, digits) : "-";
+            PendSlText.Text = s.PendSl > 0 ? Fmt(s.PendSl, digits) : "-";
+            PendTpText.Text = s.PendTp > 0 ? Fmt(s.PendTp, digits) : "-";
+            PendLotsText.Text = s.PendLots > 0 ? s.PendLots.ToString($"F{volumeDigits}", CultureInfo.InvariantCulture) : "-";
         }
 
         private void ResetPending()
@@ -418,12 +418,12 @@ namespace JalveTor
         {
             // Cycling uses the same platform and terminal filter as binding, so it can never
             // switch to a chart whose commands would be blocked.
-            var list = _prefer.Length > 0
-                ? _live.Where(s => s.Platform.Equals(_prefer, StringComparison.OrdinalIgnoreCase)).ToList()
+            var list = _preferPlatform.Length > 0
+                ? _live.Where(s => s.Platform.Equals(_preferPlatform, StringComparison.OrdinalIgnoreCase)).ToList()
                 : _live;
             if (BoundToTerminal)
                 list = list.Where(s => s.TerminalHash.Equals(_preferHash, StringComparison.OrdinalIgnoreCase)).ToList();
-            if (list.Count == 0) { SetStatus($"No live {(_prefer.Length > 0 ? _prefer + " " : "")}chart to switch to.", true); return; }
+            if (list.Count == 0) { SetStatus($"No live {(_preferPlatform.Length > 0 ? _preferPlatform + " " : "")}chart to switch to.", true); return; }
             var i = _session == null ? -1 : list.FindIndex(s => s.SessionId == _session.SessionId);
             // Zonder huidige sessie (-1) begin je altijd bij de EERST gevonden.
             i = i < 0 ? 0 : (i + delta + list.Count) % list.Count;
@@ -513,7 +513,7 @@ namespace JalveTor
             var session = _session;
             if (session == null || !session.Fresh) { SetStatus("No live chart. Open PritaTia on a chart first.", true); return; }
             if (Mismatch(session))
-            { SetStatus($"Blocked: this window is bound to {_prefer} but the linked chart is {session.Platform}. Nothing was sent.", true); return; }
+            { SetStatus($"Blocked: this window is bound to {_preferPlatform} but the linked chart is {session.Platform}. Nothing was sent.", true); return; }
             if (WrongTerminal(session))
             { SetStatus($"Blocked: this window is bound to terminal {ShortHash(_preferHash)} but the linked chart is terminal {ShortHash(session.TerminalHash)}. Nothing was sent.", true); return; }
 

@@ -14,9 +14,9 @@ namespace JalveTor.Core;
 /// </summary>
 public sealed class BridgeSession
 {
-    private readonly Dictionary<string, string> _v;
+    private readonly Dictionary<string, string> _values;
 
-    private BridgeSession(Dictionary<string, string> values) => _v = values;
+    private BridgeSession(Dictionary<string, string> values) => _values = values;
 
     public string SessionId => S("session");
     public string Platform => S("platform");
@@ -64,7 +64,7 @@ public sealed class BridgeSession
     public string Badge =>
         ((Platform.Equals("NinjaTrader8", StringComparison.OrdinalIgnoreCase) ? "NT8" : Platform) + " " + Symbol + " " + Period).Trim();
 
-    private string S(string key) => _v.TryGetValue(key, out var s) ? s : "";
+    private string S(string key) => _values.TryGetValue(key, out var s) ? s : "";
 
     private double D(string key) =>
         double.TryParse(S(key), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : 0;

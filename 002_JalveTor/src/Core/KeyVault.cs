@@ -5,7 +5,7 @@ using System.Text;
 namespace JalveTor.Core;
 
 /// <summary>
-/// SEC-1: 정책 키 DPAPI 봉투 로컬 저장 (CurrentUser).
+/// 정책 키 DPAPI 봉투 로컬 저장 (CurrentUser).
 /// - 평문 fallback 없음 — 키는 DPAPI에만.
 /// - 키는 로그/예외에 절대 노출하지 않음.
 /// </summary>

@@ -162,7 +162,7 @@ namespace JalveTor.Core
                 string? dll = FindPayload(Nt8);
                 if (dll == null)
                 {
-                    report.Notes.Add("BelvaRix.dll is not staged beside the Manager - NinjaTrader not deployed.");
+                    report.Notes.Add($"{Nt8} is not staged beside the Manager - NinjaTrader not deployed.");
                 }
                 else
                 {
@@ -190,8 +190,7 @@ namespace JalveTor.Core
             var seen = new List<string>();
             foreach (TerminalInfo t in terminals)
             {
-                bool isMt = t.Platform is "MT4" or "MT5";
-                if (!isMt) continue;
+                if (t.Platform is not ("MT4" or "MT5")) continue;
                 // Terminals from the caller come first, so their platform label wins over the one
                 // inferred from folders below.
                 if (seen.Any(p => Same(p, t.DataPath))) continue;

@@ -7,12 +7,12 @@ using Microsoft.Win32;
 
 namespace JalveTor.Core;
 
-/// <summary>One local MetaTrader terminal: its folder and the 8-char hash that names it.</summary>
+/// <summary>One local MetaTrader terminal: its folder and the 32-char hex hash that names it.</summary>
 public sealed record TerminalInfo(string Platform, string DataPath, string Hash);
 
 /// <summary>
 /// Finds every MetaTrader terminal on this machine. The folder name under
-/// %APPDATA%\MetaQuotes\Terminal is the terminal's 8-char hash.
+/// %APPDATA%\MetaQuotes\Terminal is the terminal's 32-char hex hash.
 /// </summary>
 public static class TerminalScanner
 {
@@ -46,7 +46,7 @@ public static class TerminalScanner
         // dropped before listing.
         foreach (var root in roots.Where(r => !string.IsNullOrEmpty(r)))
         {
-            foreach (var dir in SafeDirectories(root!))
+            foreach (var dir in SafeDirectories(root))
             {
                 // The same folder can come back through both Program Files roots on a 32-bit
                 // system, hence the case-insensitive duplicate check.
@@ -318,9 +318,7 @@ public static class TerminalScanner
         var found = new List<string>();
         // The custom folder is reported even when it does not exist; IndicatorInstalled is then
         // false.
-        var customPath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
-            "NinjaTrader 8", "bin", "Custom");
+        var customPath = Path.Combine(DocumentsPath, "NinjaTrader 8", "bin", "Custom");
 
         foreach (var folder in new[]
         {
